@@ -47,5 +47,32 @@ namespace GarbeRio
                 return;
             }
         }
+
+        /// <summary>
+        /// Brings the running copy's window back and to the front, so a second start shows the
+        /// user the client that is already there. The main window is looked up by its title
+        /// first, since it may sit hidden in the tray; otherwise the other process's own main
+        /// window (the login or splash) is used.
+        /// </summary>
+        private static void RaiseOtherProcess()
+        {
+            IntPtr hwnd = FindWindow(null, "加速器");
+            if (hwnd == IntPtr.Zero)
+            {
+                Process current = Process.GetCurrentProcess();
+                foreach (Process other in Process.GetProcessesByName(current.ProcessName))
+                {
+                    if (other.Id != current.Id && other.MainWindowHandle != IntPtr.Zero)
+                    {
+                        hwnd = other.MainWindowHandle;
+                    }
+                }
+            }
+            if (hwnd != IntPtr.Zero)
+            {
+                ShowWindowAsync(hwnd, SW_RESTORE);
+                SetForegroundWindow(hwnd);
+            }
+        }
     }
 }

@@ -52,9 +52,9 @@ namespace GarbeRio
             // through the Dispatcher.
             await Task.Run(() =>
             {
-                new GetUrl(MyConfig.APP_BRAND,
-                           MyConfig.APP_CHANNEL,
-                           MyConfig.APP_VERSION_CODE,
+                new GetUrl(ui.MyConfig.APP_BRAND,
+                           ui.MyConfig.APP_CHANNEL,
+                           ui.MyConfig.APP_VERSION_CODE,
                            this).HostAsyncRequest(0);
             });
         }
@@ -82,17 +82,17 @@ namespace GarbeRio
                     ["username"] = user,
                     ["password"] = pass
                 };
-                new GGBHttp("login", MyConfig.APP_BRAND,
-                MyConfig.APP_CHANNEL,
-                MyConfig.APP_VERSION_CODE, reqParams, this).HostAsyncRequest();
+                new GGBHttp("login", ui.MyConfig.APP_BRAND,
+                ui.MyConfig.APP_CHANNEL,
+                ui.MyConfig.APP_VERSION_CODE, reqParams, this).HostAsyncRequest();
             }
             else
             {
                 if (user.Equals("临时用户"))
                 {
-                    new GGBHttp("login", MyConfig.APP_BRAND,
-                    MyConfig.APP_CHANNEL,
-                    MyConfig.APP_VERSION_CODE, null, this).HostAsyncRequest();
+                    new GGBHttp("login", ui.MyConfig.APP_BRAND,
+                    ui.MyConfig.APP_CHANNEL,
+                    ui.MyConfig.APP_VERSION_CODE, null, this).HostAsyncRequest();
                 }
                 else
                 {
@@ -108,9 +108,9 @@ namespace GarbeRio
         /// </summary>
         private void CheckUpdate()
         {
-            new GGBHttp("upgrade", MyConfig.APP_BRAND,
-                                   MyConfig.APP_CHANNEL,
-                                   MyConfig.APP_VERSION_CODE, null, this).HostAsyncRequest();
+            new GGBHttp("upgrade", ui.MyConfig.APP_BRAND,
+                                   ui.MyConfig.APP_CHANNEL,
+                                   ui.MyConfig.APP_VERSION_CODE, null, this).HostAsyncRequest();
         }
 
         /// <summary>

@@ -713,10 +713,11 @@ namespace GarbeRio.ui
                     {
                         FGTools.AddException(filePathX);
                     }
-                    // If the exception still is not registered and this check passes, the user is
-                    // sent to the firewall settings and the connect is abandoned. Any firewall
-                    // error is swallowed so that it does not block connecting.
-                    if (!FGTools.ExceptionExists(filePathX) && FireWallTools.CheckNotificationIsOpen())
+                    // If the exception still is not registered and Windows would not ask the user
+                    // either (notifications off), the user is sent to the firewall settings and
+                    // the connect is abandoned. Any firewall error is swallowed so that it does
+                    // not block connecting.
+                    if (!FGTools.ExceptionExists(filePathX) && !FireWallTools.CheckNotificationIsOpen())
                     {
                         MessageBoxResult result = System.Windows.MessageBox.Show(this, "检测到您系统的防火墙通知未开启，请按以下步骤操作\n1.请点击【确定】开启防火墙通知\n2.进入防火墙界面后点击左侧【更改通知设置】\n3.勾选【防火墙阻止新应用时通知我】即可", "系统提示!", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK);
                         if (result == MessageBoxResult.OK)

@@ -7,8 +7,6 @@ using System.Security.Authentication;
 using System.IO;
 using System.Net;
 using System.Windows.Forms;
-using GarbeRio.enums;
-using static ZXAccel.enums.AccelEnums;
 using ZXAccel;
 using ZXAccel.http;
 using Button = System.Windows.Controls.Button;
