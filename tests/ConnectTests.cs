@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using ZXAccel;
+using ZXAccel.http;
+using ZXAccel.proxy;
+using UiConfig = GarbeRio.ui.MyConfig;
+
+namespace GarbeRio.Tests
+{
+    /// <summary>
+    /// Picking a line and a mode, and the v2ray config that connect builds from them.
+    /// </summary>
+    [Collection("stub")]
+    public class ConnectTests
+    {
+        private readonly StubFixture stub;
+
+        public ConnectTests(StubFixture stub)
+        {
+            this.stub = stub;
+            stub.PointAt(stub.Port);
+            Client.StartUp();
+        }
+
+        [Fact]
+        public void LineList_IsCachedEncrypted_AndParsesAsTheLineWindowShowsIt()
+        {
+            Recorder lines = Client.Call("line_list");
+
+            UiConfig.SaveLineToTxt(lines.Result);
+            string file = File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "user_vmess.txt");
+            JArray jsonArray = JArray.Parse(UiConfig.ReadLineFromTxt());
+
+            Assert.DoesNotContain("香港", file);
+            Assert.DoesNotContain("ip_list", file);
+            Assert.Equal(lines.Result, AccelTools.DecryptResult(file.Trim()));
+            JObject ipInfo = jsonArray[0].Value<JObject>().Value<JArray>("ip_list")[0].Value<JObject>();
+            Assert.Equal("127.0.0.1", ipInfo.Value<string>("ip"));
+            Assert.Equal("10086", ipInfo.Value<string>("port"));
+            Assert.Equal("香港 01", jsonArray[0].Value<string>("title"));
+        }
+
+        [Fact]
+        public void Connect_FormatsTheChosenLineIntoBothTemplates_AndRefusesAnExpiredAccount()
+        {
+            Client.Register(this.stub.Server, Client.NewPhone(), "pw");
+            AccelTools.InitUserSetting();
+            // As UILine.SelectLine_Click stores the choice.
+            AccelTools.MySetting.SelectLine = AccelTools.Encrypt2String(JsonConvert.SerializeObject(new Dictionary<string, string>
+            {
+                { "line_id", "2" }, { "line_ip", "localhost" }, { "line_port", "10087" }, { "line_name", "日本 01" }
+            }));
+
+            // As UIMain.BeginConnect reads it back.
+            Assert.Equal(0L, AccelTools.User?.Value<long>("left_time"));
+            Dictionary<string, string> linedData = JsonConvert.DeserializeObject<Dictionary<string, string>>(AccelTools.DecryptResult(AccelTools.UserSelectLine()));
+            string ip = linedData["line_ip"];
+            Assert.False(AccelTools.IsIp(ip));
+            ip = AccelTools.GetIp(ip);
+            Assert.True(AccelTools.IsIp(ip));
+            string uuid = AccelTools.User.Value<string>("uuid");
+            foreach (string template in new[] { V2rayData.PROXY_GLOBAL_CONFIG, V2rayData.PROXY_PART_CONFIG })
+            {
+                JObject config = JObject.Parse(string.Format(template, ip, uuid, linedData["line_port"]));
+                JToken server = config["outbounds"][0]["settings"]["vnext"][0];
+                Assert.Equal("127.0.0.1", server.Value<string>("address"));
+                Assert.Equal(10087, server.Value<int>("port"));
+                Assert.Equal(uuid, server["users"][0].Value<string>("id"));
+                Assert.Equal(5008, config["inbounds"][0].Value<int>("port"));
+                Assert.Equal(V2rayData.HTTP_PORT, config["inbounds"][1].Value<string>("port"));
+            }
+            Assert.Empty(JObject.Parse(string.Format(V2rayData.PROXY_GLOBAL_CONFIG, ip, uuid, 1))["routing"]["rules"]);
+            Assert.Contains("geoip:cn", string.Format(V2rayData.PROXY_PART_CONFIG, ip, uuid, 1));
+        }
+
+        [Fact]
+        public void ModeAndLine_OutliveARestart_ButNotWithoutSettings()
+        {
+            AccelTools.InitUserSetting();
+            AccelTools.MySetting.IsDriver = true;
+            AccelTools.MySetting.IsGlobal = true;
+            AccelTools.MySetting.SelectLine = "chosen";
+            AccelConfig.SaveSettingConfig();
+
+            // A second copy that shuts down before loading settings saves nothing.
+            AccelTools.MySetting = null;
+            AccelConfig.SaveSettingConfig();
+            Assert.False(AccelTools.IsDriver());
+            AccelTools.InitUserSetting();
+
+            Assert.True(AccelTools.IsDriver());
+            Assert.True(AccelTools.IsGlobal());
+            Assert.Equal("chosen", AccelTools.UserSelectLine());
+        }
+
+        [Fact]
+        public void Encryption_RoundTrips_AndEmptyStaysEmpty()
+        {
+            string text = "{\"line_name\":\"香港 01\"}";
+
+            string sealedText = AccelTools.Encrypt2String(text);
+
+            Assert.DoesNotContain("line_name", sealedText);
+            Assert.Equal(text, AccelTools.DecryptResult(sealedText));
+            Assert.Equal("", AccelTools.DecryptResult(""));
+        }
+
+        [Theory]
+        [InlineData("13812345678", true)]
+        [InlineData("1381234567", false)]
+        [InlineData("12812345678", false)]
+        [InlineData(null, false)]
+        public void PhoneNumberRule(string phone, bool valid)
+        {
+            Assert.Equal(valid, AccelTools.IsValidChinesePhoneNumber(phone));
+        }
+    }
+}
