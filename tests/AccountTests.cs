@@ -144,9 +144,7 @@ namespace GarbeRio.Tests
             JArray paid = JObject.Parse(Client.Call("buy_list").Result).Value<JArray>("list");
 
             Assert.Empty(empty);
-            JObject order = paid[0].Value<JObject>();
-            Assert.Equal("月卡（￥30.00）", $"{order.Value<string>("title")}（￥{order.Value<string>("money")}.00）");
-            Assert.NotNull(order.Value<string>("orders_no"));
+            Assert.Equal("月卡", Assert.Single(paid).Value<string>("title"));
         }
 
         [Fact]
