@@ -214,11 +214,15 @@ namespace GarbeRioStub
         }
 
         /// <summary>
-        /// The checks register and user_bind share: the code last sent to the number, and the
-        /// number not taken yet. Null when they pass.
+        /// The checks register and user_bind share: the code last sent to the number, the number
+        /// not taken yet, and an optional invite code. Null when they pass; the code is then used
+        /// up.
         /// </summary>
-        private string CheckPhone(string phone, string code)
+        private string CheckSignUp(Account self, JObject body)
         {
+            string phone = body.Value<string>("username");
+            string code = body.Value<string>("code");
+            string inviteCode = body.Value<string>("invite_code");
             if (phone == null || code == null || !this.SmsCodes.TryGetValue(phone, out string sent) || sent != code)
             {
                 return "验证码错误";
@@ -227,7 +231,12 @@ namespace GarbeRioStub
             {
                 return "该手机号已注册";
             }
-            return null;
+            string error = inviteCode == null ? null : CheckInvite(self, inviteCode);
+            if (error == null)
+            {
+                this.SmsCodes.TryRemove(phone, out _);
+            }
+            return error;
         }
 
         /// <summary>
@@ -250,12 +259,11 @@ namespace GarbeRioStub
         {
             string phone = body.Value<string>("username");
             string inviteCode = body.Value<string>("invite_code");
-            string error = CheckPhone(phone, body.Value<string>("code")) ?? (inviteCode == null ? null : CheckInvite(null, inviteCode));
+            string error = CheckSignUp(null, body);
             if (error != null)
             {
                 return Fail(error);
             }
-            this.SmsCodes.TryRemove(phone, out _);
             Account account = NewAccount(phone, body.Value<string>("password") ?? "");
             account.Comment = inviteCode == null ? 0 : 1;
             account.Token = NewToken();
@@ -351,12 +359,11 @@ namespace GarbeRioStub
             }
             string phone = body.Value<string>("username");
             string inviteCode = body.Value<string>("invite_code");
-            string error = CheckPhone(phone, body.Value<string>("code")) ?? (inviteCode == null ? null : CheckInvite(account, inviteCode));
+            string error = CheckSignUp(account, body);
             if (error != null)
             {
                 return Fail(error);
             }
-            this.SmsCodes.TryRemove(phone, out _);
             account.Username = phone;
             account.Password = body.Value<string>("password") ?? "";
             account.Device = null;

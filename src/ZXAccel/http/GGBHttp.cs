@@ -18,7 +18,7 @@ namespace ZXAccel.http
         /// <summary>
         /// One client for every request, so connections to the server are reused.
         /// </summary>
-        internal static readonly HttpClient CLIENT = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+        private static readonly HttpClient CLIENT = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
 
         private readonly string key;
         private readonly string brand;
