@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
+using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -65,7 +67,13 @@ namespace GarbeRio.Tests
             string uuid = AccelTools.User.Value<string>("uuid");
             foreach (string template in new[] { V2rayData.PROXY_GLOBAL_CONFIG, V2rayData.PROXY_PART_CONFIG })
             {
-                JObject config = JObject.Parse(string.Format(template, ip, uuid, linedData["line_port"]));
+                string formatted = string.Format(template, ip, uuid, linedData["line_port"]);
+                // As BeginConnect starts the core; v2ray.exe is absent here, so only the start fails.
+                Assert.Throws<Win32Exception>(() => V2rayHelper.Start(formatted));
+                byte[] written = File.ReadAllBytes(FilesHelper.ResolvePath("v2ray/config.json"));
+                Assert.Equal((byte)'{', written[0]);
+                JObject config = JObject.Parse(Encoding.UTF8.GetString(written));
+                Assert.True(JToken.DeepEquals(JObject.Parse(formatted), config));
                 JToken server = config["outbounds"][0]["settings"]["vnext"][0];
                 Assert.Equal("127.0.0.1", server.Value<string>("address"));
                 Assert.Equal(10087, server.Value<int>("port"));

@@ -27,11 +27,12 @@ namespace ZXAccel
 
         /// <summary>
         /// Creates the folder first, because the data folders do not exist on a fresh install.
+        /// Writes no byte-order mark, because the v2ray core's JSON reader refuses one.
         /// </summary>
         public static void WriteToFile(string path, string content)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, content, Encoding.UTF8);
+            File.WriteAllText(path, content, new UTF8Encoding(false));
         }
     }
 }
