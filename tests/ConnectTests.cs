@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -44,7 +46,27 @@ namespace GarbeRio.Tests
             Assert.Equal("127.0.0.1", ipInfo.Value<string>("ip"));
             Assert.Equal("10086", ipInfo.Value<string>("port"));
             Assert.Equal("香港 01", jsonArray[0].Value<string>("title"));
+
+            // A new start, offline, where the user may only read the file: root's rights would
+            // hide a request to write, so this thread opens files with a plain user's rights.
+            typeof(UiConfig).GetField("CONFIG_LINE_SOURCE", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, "");
+            File.SetUnixFileMode(AppDomain.CurrentDomain.BaseDirectory + "user_vmess.txt", UnixFileMode.UserRead | UnixFileMode.GroupRead | UnixFileMode.OtherRead);
+            setfsuid(65534);
+            try
+            {
+                Assert.Equal(lines.Result, UiConfig.ReadLineFromTxt());
+            }
+            finally
+            {
+                setfsuid(0);
+            }
         }
+
+        /// <summary>
+        /// Changes the file-system user of the calling thread alone; 65534 is nobody.
+        /// </summary>
+        [DllImport("libc")]
+        private static extern int setfsuid(int uid);
 
         [Fact]
         public void Connect_FormatsTheChosenLineIntoBothTemplates_AndRefusesAnExpiredAccount()

@@ -42,7 +42,7 @@ namespace GarbeRio.ui
             try
             {
                 StringBuilder stringBuilder = new StringBuilder();
-                using (FileStream stream = new FileStream(path, FileMode.Open))
+                using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read))
                 {
                     using StreamReader streamReader = new StreamReader(stream, Encoding.Default);
                     while (!streamReader.EndOfStream)

@@ -221,7 +221,7 @@ namespace GarbeRio.ui
         {
             if (CheckInput())
             {
-                // The overlay is hidden again in Success or in the user_info branch of Failure.
+                // The overlay is hidden again in Success or in the user_bind branch of Failure.
                 ShowLoading("绑定账号中");
                 bt_bind.IsEnabled = false;
                 string phone = tb_reg_account.Text;
@@ -302,13 +302,7 @@ namespace GarbeRio.ui
 
         public void Failure(string key, string error)
         {
-            if (key.Equals("user_bind"))
-            {
-                // A failed bind is followed by a user_info request, sent straight from the
-                // callback thread. The error is shown only if that request fails too.
-                new GGBHttp("user_info", MyConfig.APP_BRAND, MyConfig.APP_CHANNEL, MyConfig.APP_VERSION_CODE, null, this).HostAsyncRequest();
-            }
-            else if (key.Equals("get_sms"))
+            if (key.Equals("get_sms"))
             {
                 base.Dispatcher.BeginInvoke(new Action(delegate
                 {
@@ -319,8 +313,9 @@ namespace GarbeRio.ui
                     MessageBox.Show(this, error, "获取失败!", MessageBoxButton.OK, MessageBoxImage.Hand);
                 }));
             }
-            else if (key.Equals("user_info"))
+            else if (key.Equals("user_bind") || key.Equals("user_info"))
             {
+                // The bind's own error is shown, so a wrong code is not reported as a bind.
                 base.Dispatcher.BeginInvoke(new Action(delegate
                 {
                     HideLoading();

@@ -140,12 +140,13 @@ namespace GarbeRio.ui
                 //是否记住了线路
                 if (selectInfo != null && selectInfo.ContainsKey("line_id") && selectInfo["line_id"].Equals(value.Value<string>("id")))
                 {
-                    LineInfoList.SelectedIndex = i;
                     curLineIndex = i;
                 }
                 lineList.Add(lineInfo);
             }
             this.LineInfoList.ItemsSource = lineList;
+            // Set once the items exist; an index set before them is discarded.
+            LineInfoList.SelectedIndex = curLineIndex;
         }
 
         public void ResetItemState()

@@ -431,6 +431,7 @@ namespace GarbeRio.ui
 
             bt_register.Content = "立即注册";
             bt_login.Content = "立即登录";
+            bt_device_login.Content = "设备登录";
             bt_to_register.IsEnabled = true;
             bt_device_login.IsEnabled = true;
             bt_to_login.IsEnabled = true;

@@ -276,6 +276,7 @@ namespace GarbeRio.ui
             showUserResultDialog = true;
             if (!isRefresh)
             {
+                isRefresh = true;
                 GetUserInfo();
             }
         }

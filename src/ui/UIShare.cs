@@ -54,14 +54,14 @@ namespace GarbeRio.ui
                 }
                 else
                 {
-                    // Shown only when there is no share object. Exceptions are swallowed without
-                    // any message.
+                    // Shown only when there is no share object. A missing url or a busy clipboard
+                    // is reported in the catch.
                     MessageBox.Show(this, "分享地址暂未配置", "系统提示", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK);
                 }
             }
             catch (Exception)
             {
-
+                MessageBox.Show(this, "分享链接复制失败，请稍后重试", "系统提示", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK);
             }
         }
 

@@ -129,12 +129,12 @@ namespace GarbeRio.ui
             var m = (DownloadModel)asyncResult.AsyncState;
             try
             {
-                var response = m.Req.EndGetResponse(asyncResult) as HttpWebResponse;
+                using var response = m.Req.EndGetResponse(asyncResult) as HttpWebResponse;
                 float percent;
                 long totalBytes = response.ContentLength;
                 long downloadedBytes = 0;
-                Stream stream = response.GetResponseStream();
-                Stream fs = new FileStream(m.FileName, FileMode.Create);
+                using Stream stream = response.GetResponseStream();
+                using Stream fs = new FileStream(m.FileName, FileMode.Create);
                 byte[] bytes = new byte[1024];
                 var osize = stream.Read(bytes, 0, (int)bytes.Length);
                 while (osize > 0)
@@ -142,6 +142,11 @@ namespace GarbeRio.ui
                     downloadedBytes = osize + downloadedBytes;
                     fs.Write(bytes, 0, osize);
                     osize = stream.Read(bytes, 0, (int)bytes.Length);
+                    if (osize == 0)
+                    {
+                        // The installer runs at 100 percent, so the file is closed before that.
+                        fs.Close();
+                    }
                     percent = (float)downloadedBytes / (float)totalBytes * 100;
                     m.DownAction((int)totalBytes, (int)percent);
                 }
@@ -192,6 +197,8 @@ namespace GarbeRio.ui
             try
             {
                 Process[] p1 = Process.GetProcesses();
+                // The installer is started once, however many copies of the client are closed.
+                bool installerStarted = false;
                 for (int i = 0; i < p1.Length; i++)
                 {
                     Process p = p1[i];
@@ -210,9 +217,11 @@ namespace GarbeRio.ui
                                     WindowStyle = System.Diagnostics.ProcessWindowStyle.Normal//设置进程运行窗口模式
                                 }
                             };
-                
+                            if (!installerStarted)
+                            {
                                 FileProcess.Start();
-            
+                                installerStarted = true;
+                            }
                             AccelTools.Delay(100);
                             p.Kill();
                         });
