@@ -279,11 +279,11 @@ namespace GarbeRio.ui
 
         /// <summary>
         /// Callbacks can arrive off the UI thread, so control access is posted through
-        /// Dispatcher.BeginInvoke. A user_info success is handled exactly like a bind success.
+        /// Dispatcher.BeginInvoke.
         /// </summary>
         public void Success(string key, string result)
         {
-            if (key.Equals("user_bind") || key.Equals("user_info"))
+            if (key.Equals("user_bind"))
             {
                 base.Dispatcher.BeginInvoke(new Action(delegate
                 {
@@ -313,7 +313,7 @@ namespace GarbeRio.ui
                     MessageBox.Show(this, error, "获取失败!", MessageBoxButton.OK, MessageBoxImage.Hand);
                 }));
             }
-            else if (key.Equals("user_bind") || key.Equals("user_info"))
+            else if (key.Equals("user_bind"))
             {
                 // The bind's own error is shown, so a wrong code is not reported as a bind.
                 base.Dispatcher.BeginInvoke(new Action(delegate
