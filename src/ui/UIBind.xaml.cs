@@ -129,7 +129,7 @@ namespace GarbeRio.ui
         /// <summary>
         /// An empty box gets its placeholder back. An empty password shows the hint label again.
         /// </summary>
-        private void TextBoxLostFouce(object sender, EventArgs e)
+        private void TextBoxLostFocus(object sender, EventArgs e)
         {
             if (sender == tb_reg_account && string.IsNullOrEmpty(tb_reg_account.Text))
             {

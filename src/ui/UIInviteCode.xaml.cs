@@ -58,7 +58,7 @@ namespace GarbeRio.ui
             this.border1.BorderBrush = colorBrush;
         }
 
-        private void TextBoxLostFouce(object sender, EventArgs e)
+        private void TextBoxLostFocus(object sender, EventArgs e)
         {
             if (string.IsNullOrEmpty(this.tb_invite_code.Text))
             {
@@ -70,7 +70,7 @@ namespace GarbeRio.ui
         private async void Submit_Click(object sender, RoutedEventArgs e)
         {
             // The placeholder text counts as empty input. The same string is used in TextBoxFocus
-            // and TextBoxLostFouce, so all three must match.
+            // and TextBoxLostFocus, so all three must match.
             if (string.IsNullOrEmpty(this.tb_invite_code.Text) || this.tb_invite_code.Text.Equals("请输入好友邀请码"))
             {
                 System.Windows.MessageBox.Show(this, "请输入好友邀请码", "错误操作!", MessageBoxButton.OK, MessageBoxImage.Error);

@@ -24,7 +24,7 @@ namespace GarbeRio.ui
 
         private void TextBoxFocus(object sender, EventArgs e)
         {
-            SolidColorBrush orangeBursh = new SolidColorBrush(System.Windows.Media.Colors.Orange);
+            SolidColorBrush orangeBrush = new SolidColorBrush(System.Windows.Media.Colors.Orange);
             SolidColorBrush dieBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#35496f"));
 
             if (sender == tb_account)
@@ -35,7 +35,7 @@ namespace GarbeRio.ui
                 {
                     tb_account.Text = "";
                 }
-                this.border1.BorderBrush = orangeBursh;
+                this.border1.BorderBrush = orangeBrush;
                 this.border2.BorderBrush = dieBrush;
             }
             if (sender == tb_password)
@@ -44,10 +44,10 @@ namespace GarbeRio.ui
                 // the box has focus.
                 this.passHintLab.Visibility = Visibility.Hidden;
                 this.border1.BorderBrush = dieBrush;
-                this.border2.BorderBrush = orangeBursh;
+                this.border2.BorderBrush = orangeBrush;
             }
         }
-        private void TextBoxLostFouce(object sender, EventArgs e)
+        private void TextBoxLostFocus(object sender, EventArgs e)
         {
             if (sender == tb_account && string.IsNullOrEmpty(tb_account.Text))
             {

@@ -57,7 +57,7 @@ namespace GarbeRio.ui
             if (sender == tb_account)
             {
                 // Hints live in the Text property itself. The same literal is compared in
-                // TextBoxLostFouce, CheckInput, CheckRegisterInput, Code_Click and Register_Click,
+                // TextBoxLostFocus, CheckInput, CheckRegisterInput, Code_Click and Register_Click,
                 // so changing a hint means changing every copy.
                 if(tb_account.Text.Equals("请输入手机号码")) {
                     tb_account.Text = "";
@@ -120,7 +120,7 @@ namespace GarbeRio.ui
         /// Restores the hint only when the field is left empty. A password hint label reappears
         /// only when the password is empty.
         /// </summary>
-        private void TextBoxLostFouce(object sender, EventArgs e)
+        private void TextBoxLostFocus(object sender, EventArgs e)
         {
             if (sender == tb_account)
             {
@@ -320,11 +320,11 @@ namespace GarbeRio.ui
                 bt_register.Content = "正在注册中";
                 bt_register.IsEnabled = false;
                 bt_to_login.IsEnabled = false;
-                String invivteCode = tb_invite_code.Text ;
+                String inviteCode = tb_invite_code.Text ;
                 Dictionary<string, object> dict;
                 // "invite_code" is sent only when the user typed something other than the hint;
                 // otherwise the key is left out entirely.
-                if (String.IsNullOrEmpty(invivteCode) || invivteCode.Equals("输入好友邀请码（可不填）"))
+                if (String.IsNullOrEmpty(inviteCode) || inviteCode.Equals("输入好友邀请码（可不填）"))
                 {
                     dict = new Dictionary<string, object>(){
                         {"username",tb_reg_account.Text},
@@ -337,7 +337,7 @@ namespace GarbeRio.ui
                         {"username",tb_reg_account.Text},
                         {"password", tb_reg_password.Password},
                         {"code", tb_code.Text},
-                        {"invite_code", invivteCode}
+                        {"invite_code", inviteCode}
                     };
                 }
                 

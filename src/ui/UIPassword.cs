@@ -70,7 +70,7 @@ namespace GarbeRio.ui
         /// <summary>
         /// The placeholder comes back only if the field was left empty.
         /// </summary>
-        private void TextBoxLostFouce(object sender, EventArgs e)
+        private void TextBoxLostFocus(object sender, EventArgs e)
         {
             if (sender == tb_password1 && string.IsNullOrEmpty(this.tb_password1.Password))
             {

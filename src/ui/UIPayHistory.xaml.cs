@@ -27,7 +27,7 @@ namespace GarbeRio.ui
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             //加载列表
-            LoadHistroy();
+            LoadHistory();
 
             //加载动画==>载入图片-滚动动画
             RotateTransform rotateTransform = new RotateTransform
@@ -51,7 +51,7 @@ namespace GarbeRio.ui
         //==============
         //网络请求函数
         //==============
-        private async void LoadHistroy()
+        private async void LoadHistory()
         {
             await Task.Run(() =>
             {

@@ -93,7 +93,7 @@ namespace GarbeRio.ui
         {
             var request = (HttpWebRequest)WebRequest.Create(upgradeInfo.UpUrl);
             model.Req = request;
-            request.BeginGetResponse(new AsyncCallback(AsyncCompleate), model);
+            request.BeginGetResponse(new AsyncCallback(AsyncComplete), model);
         }
         /// <summary>
         /// 原来方式的文件下载,已无效
@@ -108,7 +108,7 @@ namespace GarbeRio.ui
                 var request = (HttpWebRequest)WebRequest.Create(upgradeInfo.UpUrl);
                 //绕过缓存从源地址拉
                 request.Proxy = null;
-                request.BeginGetResponse(new AsyncCallback(AsyncCompleate), request);
+                request.BeginGetResponse(new AsyncCallback(AsyncComplete), request);
             }
             catch (Exception e)
             {
@@ -124,7 +124,7 @@ namespace GarbeRio.ui
         /// 收到响应后下载升级包
         /// </summary>
         /// <param name="asyncResult"></param>
-        private void AsyncCompleate(IAsyncResult asyncResult)
+        private void AsyncComplete(IAsyncResult asyncResult)
         {
             var m = (DownloadModel)asyncResult.AsyncState;
             try
