@@ -287,11 +287,11 @@ namespace GarbeRio.ui
                 System.Windows.MessageBox.Show(this, "请连接线路后再开始测试", "系统提示!", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
-            UICheckSate checkSateWindow = new UICheckSate()
+            UICheckState checkStateWindow = new UICheckState()
             {
                 Owner = this
             };
-            checkSateWindow.ShowDialog();
+            checkStateWindow.ShowDialog();
         }
         private void Share_Click(object sender, RoutedEventArgs e)
         {

@@ -8,11 +8,11 @@ using System.Windows.Controls;
 namespace GarbeRio.ui
 {
     /// <summary>
-    /// UICheckSate.xaml 的交互逻辑
+    /// UICheckState.xaml 的交互逻辑
     /// </summary>
-    public partial class UICheckSate : Window
+    public partial class UICheckState : Window
     {
-        public UICheckSate()
+        public UICheckState()
         {
             InitializeComponent();
         }
