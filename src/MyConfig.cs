@@ -25,10 +25,10 @@ namespace GarbeRio
         public static readonly string ERROR_REPORT_DIR = "http://reports.example/error";//错误日志上报
 
         public static readonly bool ENABLE_RULE_LIST = false; // 自定义规则是否开启
-        public static readonly AIteject[] INITIAL_LIST =  //内置规则分区 
+        public static readonly RulePartition[] INITIAL_LIST =  //内置规则分区 
         {
-            new AIteject { Key = "白名单", Text = "未代理的网段" },
-            new AIteject { Key = "黑名单", Text = "被代理的网段" }
+            new RulePartition { Key = "白名单", Text = "未代理的网段" },
+            new RulePartition { Key = "黑名单", Text = "被代理的网段" }
         };
         /// <summary>
         /// Returns an empty string, never null, when the cached line file is absent; otherwise the

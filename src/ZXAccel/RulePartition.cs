@@ -3,7 +3,7 @@ namespace ZXAccel
     /// <summary>
     /// One built-in rule partition: its name and what it covers.
     /// </summary>
-    public class AIteject
+    public class RulePartition
     {
         public string Key { get; set; }
 
