@@ -81,15 +81,15 @@ namespace GarbeRio.Tests
 
             // As UIMain.BeginConnect reads it back.
             Assert.Equal(0L, AccelTools.User?.Value<long>("left_time"));
-            Dictionary<string, string> linedData = JsonConvert.DeserializeObject<Dictionary<string, string>>(AccelTools.DecryptResult(AccelTools.UserSelectLine()));
-            string ip = linedData["line_ip"];
+            Dictionary<string, string> lineData = JsonConvert.DeserializeObject<Dictionary<string, string>>(AccelTools.DecryptResult(AccelTools.UserSelectLine()));
+            string ip = lineData["line_ip"];
             Assert.False(AccelTools.IsIp(ip));
             ip = AccelTools.GetIp(ip);
             Assert.True(AccelTools.IsIp(ip));
             string uuid = AccelTools.User.Value<string>("uuid");
             foreach (string template in new[] { V2rayData.PROXY_GLOBAL_CONFIG, V2rayData.PROXY_PART_CONFIG })
             {
-                string formatted = string.Format(template, ip, uuid, linedData["line_port"]);
+                string formatted = string.Format(template, ip, uuid, lineData["line_port"]);
                 // As BeginConnect starts the core; v2ray.exe is absent here, so only the start fails.
                 Assert.Throws<Win32Exception>(() => V2rayHelper.Start(formatted));
                 byte[] written = File.ReadAllBytes(FilesHelper.ResolvePath("v2ray/config.json"));

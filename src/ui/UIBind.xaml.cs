@@ -26,10 +26,10 @@ namespace GarbeRio.ui
         /// </summary>
         private int TimeCount = 60;
 
-        public UIBind(UIMain speed)
+        public UIBind(UIMain caller)
         {
             InitializeComponent();
-            caller = speed;
+            this.caller = caller;
             CodeTimer = new DispatcherTimer();
             // 10,000,000 ticks of 100 ns each is one tick per second.
             CodeTimer.Interval = new TimeSpan(10000000L);
@@ -74,8 +74,8 @@ namespace GarbeRio.ui
         /// </summary>
         private void TextBoxFocus(object sender, EventArgs e)
         {
-            SolidColorBrush solidColorBrush = new SolidColorBrush(Colors.Orange);
-            SolidColorBrush solidColorBrush2 =
+            SolidColorBrush orangeBrush = new SolidColorBrush(Colors.Orange);
+            SolidColorBrush normalBrush =
                 new SolidColorBrush((Color)ColorConverter.ConvertFromString("#35496f"));
             if (sender == tb_reg_account)
             {
@@ -84,10 +84,10 @@ namespace GarbeRio.ui
                     tb_reg_account.Text = "";
                 }
 
-                border3.BorderBrush = solidColorBrush;
-                border4.BorderBrush = solidColorBrush2;
-                border5.BorderBrush = solidColorBrush2;
-                border6.BorderBrush = solidColorBrush2;
+                border3.BorderBrush = orangeBrush;
+                border4.BorderBrush = normalBrush;
+                border5.BorderBrush = normalBrush;
+                border6.BorderBrush = normalBrush;
             }
 
             if (sender == tb_code)
@@ -97,19 +97,19 @@ namespace GarbeRio.ui
                     tb_code.Text = "";
                 }
 
-                border3.BorderBrush = solidColorBrush2;
-                border4.BorderBrush = solidColorBrush;
-                border5.BorderBrush = solidColorBrush2;
-                border6.BorderBrush = solidColorBrush2;
+                border3.BorderBrush = normalBrush;
+                border4.BorderBrush = orangeBrush;
+                border5.BorderBrush = normalBrush;
+                border6.BorderBrush = normalBrush;
             }
 
             if (sender == tb_reg_password)
             {
                 passHintLab_bind.Visibility = Visibility.Hidden;
-                border3.BorderBrush = solidColorBrush2;
-                border4.BorderBrush = solidColorBrush2;
-                border5.BorderBrush = solidColorBrush;
-                border6.BorderBrush = solidColorBrush2;
+                border3.BorderBrush = normalBrush;
+                border4.BorderBrush = normalBrush;
+                border5.BorderBrush = orangeBrush;
+                border6.BorderBrush = normalBrush;
             }
 
             if (sender == tb_invite_code)
@@ -119,10 +119,10 @@ namespace GarbeRio.ui
                     tb_invite_code.Text = "";
                 }
 
-                border3.BorderBrush = solidColorBrush2;
-                border4.BorderBrush = solidColorBrush2;
-                border5.BorderBrush = solidColorBrush2;
-                border6.BorderBrush = solidColorBrush;
+                border3.BorderBrush = normalBrush;
+                border4.BorderBrush = normalBrush;
+                border5.BorderBrush = normalBrush;
+                border6.BorderBrush = orangeBrush;
             }
         }
 

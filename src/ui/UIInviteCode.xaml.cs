@@ -24,10 +24,10 @@ namespace GarbeRio.ui
         {
             this.InitializeComponent();
         }
-        public UIInviteCode(UIMain speed)
+        public UIInviteCode(UIMain caller)
         {
             this.InitializeComponent();
-            this.caller = speed;
+            this.caller = caller;
         }
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {

@@ -16,16 +16,16 @@ namespace GarbeRio.ui
     public partial class UIInviteLogin : Window, ICallBack
     {
         private UIMain caller;
-        public UIInviteLogin(UIMain _caller)
+        public UIInviteLogin(UIMain caller)
         {
             InitializeComponent();
-            this.caller = _caller;
+            this.caller = caller;
         }
 
         private void TextBoxFocus(object sender, EventArgs e)
         {
             SolidColorBrush orangeBrush = new SolidColorBrush(System.Windows.Media.Colors.Orange);
-            SolidColorBrush dieBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#35496f"));
+            SolidColorBrush normalBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#35496f"));
 
             if (sender == tb_account)
             {
@@ -36,14 +36,14 @@ namespace GarbeRio.ui
                     tb_account.Text = "";
                 }
                 this.border1.BorderBrush = orangeBrush;
-                this.border2.BorderBrush = dieBrush;
+                this.border2.BorderBrush = normalBrush;
             }
             if (sender == tb_password)
             {
                 // A PasswordBox cannot show hint text, so a label overlays it and is hidden while
                 // the box has focus.
                 this.passHintLab.Visibility = Visibility.Hidden;
-                this.border1.BorderBrush = dieBrush;
+                this.border1.BorderBrush = normalBrush;
                 this.border2.BorderBrush = orangeBrush;
             }
         }

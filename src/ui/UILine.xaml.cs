@@ -19,10 +19,10 @@ namespace GarbeRio.ui
     {
         private UIMain caller;
         private int curLineIndex = -1;
-        public UILine(UIMain speed)
+        public UILine(UIMain caller)
         {
             InitializeComponent();
-            this.caller = speed;
+            this.caller = caller;
 
             RotateTransform rotateTransform = new RotateTransform();
             // 10 is half the 20x20 loading image, so the spinner turns about its centre.

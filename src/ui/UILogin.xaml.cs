@@ -460,11 +460,11 @@ namespace GarbeRio.ui
 
                 // The centre at 20,20 is half of the 40×40 image, so it spins in place. One turn
                 // takes 2 seconds and repeats forever.
-                RotateTransform RotateTransform = new RotateTransform() { CenterX = 20, CenterY = 20 };
-                img_loading.RenderTransform = RotateTransform;
+                RotateTransform rotateTransform = new RotateTransform() { CenterX = 20, CenterY = 20 };
+                img_loading.RenderTransform = rotateTransform;
                 System.Windows.Media.Animation.DoubleAnimation doubleAnimation = new System.Windows.Media.Animation.DoubleAnimation(0, 360, new Duration(TimeSpan.FromSeconds(2)));
                 doubleAnimation.RepeatBehavior = System.Windows.Media.Animation.RepeatBehavior.Forever;
-                RotateTransform.BeginAnimation(RotateTransform.AngleProperty, doubleAnimation);
+                rotateTransform.BeginAnimation(RotateTransform.AngleProperty, doubleAnimation);
             }, null);
              
         }

@@ -448,21 +448,21 @@ namespace GarbeRio.ui
                     string password = AccelTools.User.Value<string>("password");
                     labMyPass.Content = password;
 
-                    ImageBrush murVip = new ImageBrush()
+                    ImageBrush eyeImage = new ImageBrush()
                     {
                         ImageSource = new BitmapImage(new Uri("pack://application:,,,/images/ic_eye_show.png"))
                     };
-                    btEye.Background = murVip;
+                    btEye.Background = eyeImage;
                 }
                 else
                 {
                     labMyPass.Content = "********";
 
-                    ImageBrush murVip = new ImageBrush()
+                    ImageBrush eyeImage = new ImageBrush()
                     {
                         ImageSource = new BitmapImage(new Uri("pack://application:,,,/images/ic_eye_hide.png"))
                     };
-                    btEye.Background = murVip;
+                    btEye.Background = eyeImage;
                 }
             }
             catch { }
@@ -670,12 +670,12 @@ namespace GarbeRio.ui
             };
             this.bt_conn.Background = connectImage;
             string selectLineEncryptData = AccelTools.UserSelectLine();
-            Dictionary<string, string> linedData = null;
+            Dictionary<string, string> lineData = null;
             // The stored line is an encrypted JSON string map. This method reads the keys line_ip
             // and line_port, and RefreshSelectLine reads line_name.
-            linedData = JsonConvert.DeserializeObject<Dictionary<string, string>>(AccelTools.DecryptResult(selectLineEncryptData));
-            string selectLineIp = linedData?["line_ip"];
-            string selectLineDataId = AccelTools.User?.Value<string>("uuid");
+            lineData = JsonConvert.DeserializeObject<Dictionary<string, string>>(AccelTools.DecryptResult(selectLineEncryptData));
+            string selectLineIp = lineData?["line_ip"];
+            string userUuid = AccelTools.User?.Value<string>("uuid");
             // A host name is resolved to an IP first. An empty result stops here, before anything
             // has been started.
             if (!AccelTools.IsIp(selectLineIp))
@@ -687,16 +687,16 @@ namespace GarbeRio.ui
                     return;
                 }
             }
-            string selectLinePort = linedData?["line_port"];
+            string selectLinePort = lineData?["line_port"];
             if (AccelTools.IsGlobal())
             {
                 // Both templates take the same argument order: {0} is the line IP, {1} is the
                 // user's uuid and {2} is the port.
-                v2rayJsonConfig = string.Format(V2rayData.PROXY_GLOBAL_CONFIG, selectLineIp, selectLineDataId, selectLinePort);
+                v2rayJsonConfig = string.Format(V2rayData.PROXY_GLOBAL_CONFIG, selectLineIp, userUuid, selectLinePort);
             }
             else
             {
-                v2rayJsonConfig = string.Format(V2rayData.PROXY_PART_CONFIG, selectLineIp, selectLineDataId, selectLinePort);
+                v2rayJsonConfig = string.Format(V2rayData.PROXY_PART_CONFIG, selectLineIp, userUuid, selectLinePort);
             }
             if (AccelTools.IsDriver())
             {
@@ -707,18 +707,18 @@ namespace GarbeRio.ui
                 }
                 // The path is built from the current directory, not from the executable's
                 // directory.
-                string filePathX = System.IO.Directory.GetCurrentDirectory() + "\\vl_eth.exe";
+                string vlEthPath = System.IO.Directory.GetCurrentDirectory() + "\\vl_eth.exe";
                 try
                 {
-                    if (!FGTools.ExceptionExists(filePathX))
+                    if (!FGTools.ExceptionExists(vlEthPath))
                     {
-                        FGTools.AddException(filePathX);
+                        FGTools.AddException(vlEthPath);
                     }
                     // If the exception still is not registered and Windows would not ask the user
                     // either (notifications off), the user is sent to the firewall settings and
                     // the connect is abandoned. Any firewall error is swallowed so that it does
                     // not block connecting.
-                    if (!FGTools.ExceptionExists(filePathX) && !FireWallTools.CheckNotificationIsOpen())
+                    if (!FGTools.ExceptionExists(vlEthPath) && !FireWallTools.CheckNotificationIsOpen())
                     {
                         MessageBoxResult result = System.Windows.MessageBox.Show(this, "检测到您系统的防火墙通知未开启，请按以下步骤操作\n1.请点击【确定】开启防火墙通知\n2.进入防火墙界面后点击左侧【更改通知设置】\n3.勾选【防火墙阻止新应用时通知我】即可", "系统提示!", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK);
                         if (result == MessageBoxResult.OK)
@@ -845,7 +845,7 @@ namespace GarbeRio.ui
                         Enabled = true,
                         Interval = intervalMillis
                     };
-                    this.taskTimer.Elapsed += new ElapsedEventHandler(Time_Elapsed1);
+                    this.taskTimer.Elapsed += new ElapsedEventHandler(TaskTimer_Elapsed);
                 }
             }
             catch
@@ -857,7 +857,7 @@ namespace GarbeRio.ui
         /// Elapsed fires on a thread-pool thread. GetUserInfo only queues a request and does not
         /// touch the UI.
         /// </summary>
-        private void Time_Elapsed1(object sender, ElapsedEventArgs e)
+        private void TaskTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             GetUserInfo();
         }
@@ -885,8 +885,8 @@ namespace GarbeRio.ui
             {
                 try
                 {
-                    Dictionary<string, string> linedData = JsonConvert.DeserializeObject<Dictionary<string, string>>(AccelTools.DecryptResult(selectCode));
-                    this.lab_line.Content = linedData?["line_name"];
+                    Dictionary<string, string> lineData = JsonConvert.DeserializeObject<Dictionary<string, string>>(AccelTools.DecryptResult(selectCode));
+                    this.lab_line.Content = lineData?["line_name"];
                 }
                 catch
                 {
@@ -946,14 +946,14 @@ namespace GarbeRio.ui
                     this.gridPassword.Visibility = Visibility.Visible;
                     this.sp_password.Visibility = Visibility.Visible;
                     this.labMyPass.Content = "********";
-                    int AState = AccelTools.User.Value<int>("comment");
-                    this.lab_account.Content = username + (AState == 0 ? "" : "（已绑定邀请码）");
+                    int inviteState = AccelTools.User.Value<int>("comment");
+                    this.lab_account.Content = username + (inviteState == 0 ? "" : "（已绑定邀请码）");
 
-                    ImageBrush murVip = new ImageBrush()
+                    ImageBrush eyeImage = new ImageBrush()
                     {
                         ImageSource = new BitmapImage(new Uri("pack://application:,,,/images/ic_eye_hide.png"))
                     };
-                    btEye.Background = murVip;
+                    btEye.Background = eyeImage;
                 }
                 else
                 {

@@ -17,10 +17,10 @@ namespace GarbeRio.ui
         /// </summary>
         private UIMain caller;
 
-        public UIMode(UIMain speed)
+        public UIMode(UIMain caller)
         {
             InitializeComponent();
-            caller = speed;
+            this.caller = caller;
         }
 
         private void Mode_Click(object sender, RoutedEventArgs e)
@@ -46,7 +46,7 @@ namespace GarbeRio.ui
                 {
                     AccelTools.MySetting.IsDriver = false;
                 }
-                ResetMode1(img_mode_browser);
+                ResetDriverRadios(img_mode_browser);
             }
             if (sender == this.bt_mode_driver)
             {
@@ -54,7 +54,7 @@ namespace GarbeRio.ui
                 {
                     AccelTools.MySetting.IsDriver = true;
                 }
-                ResetMode1(img_mode_driver);
+                ResetDriverRadios(img_mode_driver);
             }
             if (sender == this.bt_mode_global)
             {
@@ -62,7 +62,7 @@ namespace GarbeRio.ui
                 {
                     AccelTools.MySetting.IsGlobal = true;
                 }
-                ResetMode2(img_mode_global);
+                ResetGlobalRadios(img_mode_global);
             }
             if (sender == this.bt_mode_part)
             {
@@ -70,7 +70,7 @@ namespace GarbeRio.ui
                 {
                     AccelTools.MySetting.IsGlobal = false;
                 }
-                ResetMode2(img_mode_part);
+                ResetGlobalRadios(img_mode_part);
             }
         }
 
@@ -78,7 +78,7 @@ namespace GarbeRio.ui
         /// Browser and driver are one radio pair. Both are cleared before the target is marked, so
         /// exactly one shows as selected.
         /// </summary>
-        private void ResetMode1(Image target)
+        private void ResetDriverRadios(Image target)
         {
             img_mode_browser.Source = new BitmapImage(new Uri("pack://application:,,,/images/ic_radio_nor.png"));
             img_mode_driver.Source = new BitmapImage(new Uri("pack://application:,,,/images/ic_radio_nor.png"));
@@ -89,7 +89,7 @@ namespace GarbeRio.ui
         /// Global and partial form the second radio pair, kept apart from the browser and driver
         /// pair.
         /// </summary>
-        private void ResetMode2(Image target)
+        private void ResetGlobalRadios(Image target)
         {
             img_mode_global.Source = new BitmapImage(new Uri("pack://application:,,,/images/ic_radio_nor.png"));
             img_mode_part.Source = new BitmapImage(new Uri("pack://application:,,,/images/ic_radio_nor.png"));
@@ -104,19 +104,19 @@ namespace GarbeRio.ui
         {
             if (AccelTools.IsGlobal())
             {
-                ResetMode2(img_mode_global);
+                ResetGlobalRadios(img_mode_global);
             }
             else
             {
-                ResetMode2(img_mode_part);
+                ResetGlobalRadios(img_mode_part);
             }
             if (AccelTools.IsDriver())
             {
-                ResetMode1(img_mode_driver);
+                ResetDriverRadios(img_mode_driver);
             }
             else
             {
-                ResetMode1(img_mode_browser);
+                ResetDriverRadios(img_mode_browser);
             }
         }
 

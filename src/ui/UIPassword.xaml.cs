@@ -20,10 +20,10 @@ namespace GarbeRio.ui
         /// </summary>
         private UIMain caller;
 
-        public UIPassword(UIMain speed)
+        public UIPassword(UIMain caller)
         {
             InitializeComponent();
-            caller = speed;
+            this.caller = caller;
         }
 
         private void HideLoading()
@@ -42,28 +42,28 @@ namespace GarbeRio.ui
         /// </summary>
         private void TextBoxFocus(object sender, EventArgs e)
         {
-            SolidColorBrush cor_red = new SolidColorBrush(Colors.Orange);
-            SolidColorBrush cor_normal = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#35496f"));
+            SolidColorBrush orangeBrush = new SolidColorBrush(Colors.Orange);
+            SolidColorBrush normalBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#35496f"));
             if (sender == tb_password1)
             {
                 this.passHintLab1.Visibility = Visibility.Hidden;
-                this.border1.BorderBrush = cor_red;
-                this.border2.BorderBrush = cor_normal;
-                this.border3.BorderBrush = cor_normal;
+                this.border1.BorderBrush = orangeBrush;
+                this.border2.BorderBrush = normalBrush;
+                this.border3.BorderBrush = normalBrush;
             }
             if (sender == tb_password2)
             {
                 this.passHintLab2.Visibility = Visibility.Hidden;
-                this.border1.BorderBrush = cor_normal;
-                this.border2.BorderBrush = cor_red;
-                this.border3.BorderBrush = cor_normal;
+                this.border1.BorderBrush = normalBrush;
+                this.border2.BorderBrush = orangeBrush;
+                this.border3.BorderBrush = normalBrush;
             }
             if (sender == tb_password3)
             {
                 this.passHintLab3.Visibility = Visibility.Hidden;
-                this.border1.BorderBrush = cor_normal;
-                this.border2.BorderBrush = cor_normal;
-                this.border3.BorderBrush = cor_red;
+                this.border1.BorderBrush = normalBrush;
+                this.border2.BorderBrush = normalBrush;
+                this.border3.BorderBrush = orangeBrush;
             }
         }
 

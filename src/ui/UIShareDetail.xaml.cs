@@ -33,13 +33,13 @@ namespace GarbeRio.ui
                     string linkOrder = jobTarget.Value<string>("order");
                     if (!string.IsNullOrEmpty(linkOrder))
                     {
-                        string uid = AccelTools.User.Value<string>("token");
+                        string token = AccelTools.User.Value<string>("token");
                         // This swaps =, + and / for characters that pass through a query string
                         // as-is, so a+b/c= becomes a-b_c@.
-                        uid = uid.Replace("=", "@").Replace("+", "-").Replace("/", "_");
+                        token = token.Replace("=", "@").Replace("+", "-").Replace("/", "_");
                         // linkOrder must carry no query of its own, since ? is appended here, and
                         // rid is a new GUID on every load.
-                        string pubParams = $"?t={uid}&b={MyConfig.APP_BRAND}&type=1&channel={MyConfig.APP_CHANNEL}&rid={requestID}";
+                        string pubParams = $"?t={token}&b={MyConfig.APP_BRAND}&type=1&channel={MyConfig.APP_CHANNEL}&rid={requestID}";
                         string url = linkOrder + pubParams;
                         webBrowser.Navigate(url);
                     }

@@ -50,10 +50,10 @@ namespace GarbeRio.ui
                 this.jinduLab.Visibility = Visibility.Visible;
                 this.progressBar.Visibility = Visibility.Visible;
                 applicationFile = upgradeInfo.UpUrl.Substring(upgradeInfo.UpUrl.LastIndexOf('/') + 1);
-                string FilePath = GetTempFolder() + "\\" + applicationFile;
-                var m = new DownloadModel()
+                string filePath = GetTempFolder() + "\\" + applicationFile;
+                var model = new DownloadModel()
                 {
-                    FileName = FilePath,
+                    FileName = filePath,
                     DownAction = (sum, cur) =>
                     {
                         this.Dispatcher.BeginInvoke(() =>
@@ -67,7 +67,7 @@ namespace GarbeRio.ui
                             });
                     }
                 };
-                DownloadFileData(m);
+                DownloadFileData(model);
             }
             if (sender == this.btCancel)
             {
@@ -126,29 +126,29 @@ namespace GarbeRio.ui
         /// <param name="asyncResult"></param>
         private void AsyncComplete(IAsyncResult asyncResult)
         {
-            var m = (DownloadModel)asyncResult.AsyncState;
+            var model = (DownloadModel)asyncResult.AsyncState;
             try
             {
-                using var response = m.Req.EndGetResponse(asyncResult) as HttpWebResponse;
+                using var response = model.Req.EndGetResponse(asyncResult) as HttpWebResponse;
                 float percent;
                 long totalBytes = response.ContentLength;
                 long downloadedBytes = 0;
                 using Stream stream = response.GetResponseStream();
-                using Stream fs = new FileStream(m.FileName, FileMode.Create);
+                using Stream fs = new FileStream(model.FileName, FileMode.Create);
                 byte[] bytes = new byte[1024];
-                var osize = stream.Read(bytes, 0, (int)bytes.Length);
-                while (osize > 0)
+                var readSize = stream.Read(bytes, 0, (int)bytes.Length);
+                while (readSize > 0)
                 {
-                    downloadedBytes = osize + downloadedBytes;
-                    fs.Write(bytes, 0, osize);
-                    osize = stream.Read(bytes, 0, (int)bytes.Length);
-                    if (osize == 0)
+                    downloadedBytes = readSize + downloadedBytes;
+                    fs.Write(bytes, 0, readSize);
+                    readSize = stream.Read(bytes, 0, (int)bytes.Length);
+                    if (readSize == 0)
                     {
                         // The installer runs at 100 percent, so the file is closed before that.
                         fs.Close();
                     }
                     percent = (float)downloadedBytes / (float)totalBytes * 100;
-                    m.DownAction((int)totalBytes, (int)percent);
+                    model.DownAction((int)totalBytes, (int)percent);
                 }
                 fs.Close();
                 stream.Close();
@@ -196,17 +196,17 @@ namespace GarbeRio.ui
             //关闭进程并升级
             try
             {
-                Process[] p1 = Process.GetProcesses();
+                Process[] processes = Process.GetProcesses();
                 // The installer is started once, however many copies of the client are closed.
                 bool installerStarted = false;
-                for (int i = 0; i < p1.Length; i++)
+                for (int i = 0; i < processes.Length; i++)
                 {
-                    Process p = p1[i];
+                    Process p = processes[i];
                     if (p.ProcessName.StartsWith("GarbeRio"))
                     {
                         this.Dispatcher.BeginInvoke(() =>
                         {
-                            Process FileProcess = new Process
+                            Process installer = new Process
                             {
                                 StartInfo = new ProcessStartInfo
                                 {
@@ -219,7 +219,7 @@ namespace GarbeRio.ui
                             };
                             if (!installerStarted)
                             {
-                                FileProcess.Start();
+                                installer.Start();
                                 installerStarted = true;
                             }
                             AccelTools.Delay(100);
