@@ -31,8 +31,7 @@ namespace GarbeRio.ui
             InitializeComponent();
             this.caller = caller;
             CodeTimer = new DispatcherTimer();
-            // 10,000,000 ticks of 100 ns each is one tick per second.
-            CodeTimer.Interval = new TimeSpan(10000000L);
+            CodeTimer.Interval = TimeSpan.FromSeconds(1);
             CodeTimer.Tick += CodeTimer_Tick;
         }
 
@@ -330,13 +329,11 @@ namespace GarbeRio.ui
             // 20,20 is the centre of the 40×40 image, so it spins in place.
             rotateTransform.CenterX = 20.0;
             rotateTransform.CenterY = 20.0;
-            RotateTransform renderTransform = rotateTransform;
-            img_loading.RenderTransform = renderTransform;
+            img_loading.RenderTransform = rotateTransform;
             // One full turn every 2 seconds, repeated forever.
             DoubleAnimation doubleAnimation = new DoubleAnimation(0.0, 360.0, new Duration(TimeSpan.FromSeconds(2.0)));
             doubleAnimation.RepeatBehavior = RepeatBehavior.Forever;
-            DoubleAnimation timeline = doubleAnimation;
-            renderTransform.BeginAnimation(RotateTransform.AngleProperty, timeline);
+            rotateTransform.BeginAnimation(RotateTransform.AngleProperty, doubleAnimation);
         }
     }
 }

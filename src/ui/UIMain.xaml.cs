@@ -670,10 +670,9 @@ namespace GarbeRio.ui
             };
             this.bt_conn.Background = connectImage;
             string selectLineEncryptData = AccelTools.UserSelectLine();
-            Dictionary<string, string> lineData = null;
             // The stored line is an encrypted JSON string map. This method reads the keys line_ip
             // and line_port, and RefreshSelectLine reads line_name.
-            lineData = JsonConvert.DeserializeObject<Dictionary<string, string>>(AccelTools.DecryptResult(selectLineEncryptData));
+            Dictionary<string, string> lineData = JsonConvert.DeserializeObject<Dictionary<string, string>>(AccelTools.DecryptResult(selectLineEncryptData));
             string selectLineIp = lineData?["line_ip"];
             string userUuid = AccelTools.User?.Value<string>("uuid");
             // A host name is resolved to an IP first. An empty result stops here, before anything
@@ -975,10 +974,8 @@ namespace GarbeRio.ui
                 }
                 else
                 {
-                    string content = string.Empty;
                     string expireTime = AccelTools.User.Value<string>("vip_time_");
-                    content = string.Format("到期时间: {0}", expireTime);
-                    lab_tab_time.Content = content;
+                    lab_tab_time.Content = string.Format("到期时间: {0}", expireTime);
                 }
             }
         }

@@ -136,18 +136,18 @@ namespace GarbeRio.ui
                 using Stream stream = response.GetResponseStream();
                 using Stream fs = new FileStream(model.FileName, FileMode.Create);
                 byte[] bytes = new byte[1024];
-                var readSize = stream.Read(bytes, 0, (int)bytes.Length);
+                var readSize = stream.Read(bytes, 0, bytes.Length);
                 while (readSize > 0)
                 {
                     downloadedBytes = readSize + downloadedBytes;
                     fs.Write(bytes, 0, readSize);
-                    readSize = stream.Read(bytes, 0, (int)bytes.Length);
+                    readSize = stream.Read(bytes, 0, bytes.Length);
                     if (readSize == 0)
                     {
                         // The installer runs at 100 percent, so the file is closed before that.
                         fs.Close();
                     }
-                    percent = (float)downloadedBytes / (float)totalBytes * 100;
+                    percent = (float)downloadedBytes / totalBytes * 100;
                     model.DownAction((int)totalBytes, (int)percent);
                 }
                 fs.Close();
