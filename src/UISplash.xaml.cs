@@ -141,10 +141,10 @@ namespace GarbeRio
 
             if (AccelTools.User != null)
             {
-                UIMain uIMain = new UIMain();
+                UIMain mainWindow = new UIMain();
                 // Make the main window the application's main window before the splash closes.
-                Application.Current.MainWindow = uIMain;
-                uIMain.Show();
+                Application.Current.MainWindow = mainWindow;
+                mainWindow.Show();
                 this.Close();
             }
             else

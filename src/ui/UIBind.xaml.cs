@@ -226,11 +226,11 @@ namespace GarbeRio.ui
                 string phone = tb_reg_account.Text;
                 string pwd = tb_reg_password.Password;
                 string code = tb_code.Text;
-                string friendcode = tb_invite_code.Text;
+                string inviteCode = tb_invite_code.Text;
                 Dictionary<string, object> dict;
                 // The invite_code key is left out entirely when the box is empty or still shows
                 // its placeholder.
-                if (string.IsNullOrEmpty(friendcode) || friendcode.Equals("输入好友邀请码（可不填）"))
+                if (string.IsNullOrEmpty(inviteCode) || inviteCode.Equals("输入好友邀请码（可不填）"))
                 {
                     dict = new Dictionary<string, object>
                     {
@@ -246,7 +246,7 @@ namespace GarbeRio.ui
                         ["username"] = phone,
                         ["password"] = pwd,
                         ["code"] = code,
-                        ["invite_code"] = friendcode
+                        ["invite_code"] = inviteCode
                     };
                 }
 

@@ -504,9 +504,9 @@ namespace GarbeRio.ui
             {
                 // A new rid is generated on every click and passed to the pay page in the query.
                 String rid = Guid.NewGuid().ToString();
-                Dictionary<string, object> systemConfigEvent = new Dictionary<string, object>();
-                systemConfigEvent.Add("action", "点击套餐");
-                systemConfigEvent.Add("rid", rid);
+                Dictionary<string, object> clickEvent = new Dictionary<string, object>();
+                clickEvent.Add("action", "点击套餐");
+                clickEvent.Add("rid", rid);
                 JObject json = JObject.Parse(AccelTools.DecryptResult(AccelConfig.ReadConfig()));
                 JObject linkObj = json.Value<JObject>("link");
                 if (linkObj != null)

@@ -22,10 +22,10 @@ namespace GarbeRio.ui
                 JObject jsonObject = JObject.Parse(origin);
                 // Tips come from link.share. The copied link comes from a different object,
                 // share.url.
-                JObject tempObject = jsonObject.Value<JObject>("link");
-                if (tempObject != null)
+                JObject linkObj = jsonObject.Value<JObject>("link");
+                if (linkObj != null)
                 {
-                    var tips = (string)tempObject["share"];
+                    var tips = (string)linkObj["share"];
                     this.labTips.Text = tips;
                 }
                 // The invite code is the user's numeric id, taken from the loaded user and not
@@ -46,10 +46,10 @@ namespace GarbeRio.ui
                 // The config is read again on each click, so the link reflects the current file.
                 string origin = AccelTools.DecryptResult(AccelConfig.ReadConfig());
                 JObject jsonObject = JObject.Parse(origin);
-                JObject tempObject = jsonObject.Value<JObject>("share");
-                if (tempObject != null)
+                JObject shareObj = jsonObject.Value<JObject>("share");
+                if (shareObj != null)
                 {
-                    Clipboard.SetText((string)tempObject["url"]);
+                    Clipboard.SetText((string)shareObj["url"]);
                     MessageBox.Show(this, "分享链接已复制成功", "系统提示", MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.OK);
                 }
                 else
@@ -67,10 +67,10 @@ namespace GarbeRio.ui
 
         private void Detail_Click(object sender, RoutedEventArgs e)
         {
-            UIShareDetail uIShareDetail = new UIShareDetail();
-            uIShareDetail.Owner = this;
+            UIShareDetail shareDetail = new UIShareDetail();
+            shareDetail.Owner = this;
             // Blocks this window until the details window closes.
-            uIShareDetail.ShowDialog();
+            shareDetail.ShowDialog();
         }
     }
 }

@@ -26,11 +26,11 @@ namespace GarbeRio.ui
             try
             {
                 JObject jobConfig = JObject.Parse(AccelTools.DecryptResult(AccelConfig.ReadConfig()));
-                JObject jobTarget = jobConfig.Value<JObject>("link");
-                if(jobTarget != null)
+                JObject linkObj = jobConfig.Value<JObject>("link");
+                if(linkObj != null)
                 {
                     string requestID = Guid.NewGuid().ToString();
-                    string linkOrder = jobTarget.Value<string>("order");
+                    string linkOrder = linkObj.Value<string>("order");
                     if (!string.IsNullOrEmpty(linkOrder))
                     {
                         string token = AccelTools.User.Value<string>("token");
