@@ -47,26 +47,38 @@ namespace GarbeRio.Tests
             Assert.Equal("10086", ipInfo.Value<string>("port"));
             Assert.Equal("香港 01", jsonArray[0].Value<string>("title"));
 
-            // A new start, offline, where the user may only read the file: root's rights would
-            // hide a request to write, so this thread opens files with a plain user's rights.
+            // A new start, offline, where the user may only read the file: root's right to
+            // override file modes would hide a request to write, so this thread gives it up
+            // (bit 1 of its effective set) and keeps the right to enter any folder and read.
             typeof(UiConfig).GetField("CONFIG_LINE_SOURCE", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, "");
             File.SetUnixFileMode(AppDomain.CurrentDomain.BaseDirectory + "user_vmess.txt", UnixFileMode.UserRead | UnixFileMode.GroupRead | UnixFileMode.OtherRead);
-            setfsuid(65534);
+            int[] header = { 0x20080522, 0 };
+            uint[] capabilities = new uint[6];
+            capget(header, capabilities);
+            uint effective = capabilities[0];
+            capabilities[0] &= ~2u;
+            capset(header, capabilities);
             try
             {
                 Assert.Equal(lines.Result, UiConfig.ReadLineFromTxt());
             }
             finally
             {
-                setfsuid(0);
+                capabilities[0] = effective;
+                capset(header, capabilities);
             }
         }
 
         /// <summary>
-        /// Changes the file-system user of the calling thread alone; 65534 is nobody.
+        /// Reads and sets the calling thread's capabilities alone, in the version 3 layout:
+        /// the header holds the version and pid 0 (this thread), the first data word the
+        /// effective set of capabilities 0-31.
         /// </summary>
         [DllImport("libc")]
-        private static extern int setfsuid(int uid);
+        private static extern int capget(int[] header, uint[] data);
+
+        [DllImport("libc")]
+        private static extern int capset(int[] header, uint[] data);
 
         [Fact]
         public void Connect_FormatsTheChosenLineIntoBothTemplates_AndRefusesAnExpiredAccount()
